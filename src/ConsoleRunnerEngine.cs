@@ -235,7 +235,9 @@ namespace TechTalk.SpecRun.ConsoleRunner
             if (Target != null)
             {
                 // Without an explicit base folder, paths are resolved from the directory of the
-                // target file.
+                // target file. The target is made absolute first, so it is not combined with
+                // its own folder again.
+                Target = Path.GetFullPath(Target);
                 BaseFolder = Path.GetDirectoryName(Path.GetFullPath(Target));
                 return;
             }

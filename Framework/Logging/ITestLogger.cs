@@ -1,0 +1,9 @@
+using System;
+
+namespace TechTalk.SpecRun.Framework.Logging
+{
+    public interface ITestLogger : IDisposable
+    {
+        void Log(string message);
+    }
+}
