@@ -85,6 +85,7 @@ namespace TechTalk.SpecRun.Framework
             // Tests that a cancel kept from running have no result and are left out.
             testRun.TestItemResults.AddRange(testItems.Where(testItem => testItem.Result != null));
             testRun.Duration = stopwatch.Elapsed;
+            // Made absolute here, so the summary can show the report's full path.
             configuration.ReportFilePath = Path.Combine(testProfile.TestProfileSettings.OutputFolder, configuration.ReportFilePath);
             WriteReport(testRun, testProfile, configuration);
             tracer.TestRunFinished(testRun);
