@@ -301,6 +301,8 @@ namespace TechTalk.SpecRun.ConsoleRunner
                     ctrlCThread.Abort();
                 ctrlCThread = null;
             }
+            Console.CancelKeyPress -= ConsoleOnCtrlBreakPress;
+            Console.TreatControlCAsInput = false;
             // Final forced redraw, so the last results are shown before "Done." is printed below
             // the block.
             WriteStatus(null, force:true);
@@ -384,7 +386,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
             // of the same item do not push the percentage past the real progress.
             if (testItemExecutionResult.TestItemExecutionIndex == 0)
             {
-                completedTestCount++;
+                Interlocked.Increment(ref completedTestCount);
             }
 
             if (testItemExecutionResult.ThreadId < 0) return;
