@@ -132,8 +132,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
 
             if (!ConsoleProgressTracer.IsEnabled())
             {
-                ITestRunTracer tracer = new SimplifiedConsoleProgressTracer();
-                return tracer;
+                return new SimplifiedConsoleProgressTracer();
             }
 
             return new ConsoleProgressTracer();
@@ -190,7 +189,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
             {
                 profileCandidates = profileCandidates.Concat(new[] { ToolIntegration + PROFILE_EXTENSION}).ToArray();
                 if (ToolIntegration.IsVisualStudioIntegration())
-                    profileCandidates = profileCandidates.Concat(new[] { "VisualStudio.srprofile" }).ToArray();
+                    profileCandidates = profileCandidates.Concat(new[] { "VisualStudio" + PROFILE_EXTENSION }).ToArray();
             }
             profileCandidates = profileCandidates.Concat(new[] {DEFAULT_PROFILE}).ToArray();
 
@@ -238,7 +237,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
                 // target file. The target is made absolute first, so it is not combined with
                 // its own folder again.
                 Target = Path.GetFullPath(Target);
-                BaseFolder = Path.GetDirectoryName(Path.GetFullPath(Target));
+                BaseFolder = Path.GetDirectoryName(Target);
                 return;
             }
             BaseFolder = Directory.GetCurrentDirectory();
