@@ -59,7 +59,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
             return Console.LargestWindowWidth > 0;
         }
 
-        public void TestRunStarted(TechTalk.SpecRun.Framework.TestSuiteStructure.TestSuite testSuite, TestProfile testProfile)
+        public void TestRunStarted(TestSuite testSuite, TestProfile testProfile)
         {
             threadCount = testProfile.ExecutionSettings.TestThreadCount;
             testCount = testSuite.GetTestSequence().Count();
@@ -117,7 +117,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
 
             Console.ForegroundColor = ConsoleColor.Yellow;
             Console.Write("CTRL+C pressed - cancelling... ");
-            Console.ForegroundColor = ConsoleColor.Gray;
+            Console.ForegroundColor = DefaultColor;
             // Set after the message is written. Tests then stop at the next TestStarted or
             // TestFinished through EvaluateCancelling, not mid-test.
             cancelling = true;
@@ -194,7 +194,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
         private void WriteThreadStatusLine(string text, TestThreadInfo threadStatus)
         {
             ConsoleColor foregroundColor = DefaultColor;
-            ConsoleColor combinedMessageColor = ConsoleColor.Gray;
+            ConsoleColor combinedMessageColor = DefaultColor;
             var testThreadResult = threadStatus.Result;
             string combinedMessage = "";
             // Precedence for the trailing message: thread error, then trace message, then the
@@ -263,7 +263,7 @@ namespace TechTalk.SpecRun.ConsoleRunner
 
             Console.ForegroundColor = combinedMessageColor;
             Console.Write(combinedMessage);
-            Console.ForegroundColor = ConsoleColor.Gray;
+            Console.ForegroundColor = DefaultColor;
             // Pads with spaces to overwrite any longer text left from the previous redraw.
             Console.WriteLine(new string(' ', rowLength - text.Length - combinedMessage.Length - 1));
         }
@@ -335,17 +335,15 @@ namespace TechTalk.SpecRun.ConsoleRunner
                                                 if (errorResult != null)
                                                 {
                                                     Console.ForegroundColor = ConsoleColor.Red;
-                                                    TextWriter errorTextWriter = Console.Error;
                                                     // Written in place of the status block, which
                                                     // WriteTestStatus then redraws underneath it. That
                                                     // keeps errors in the scrollback above the live
                                                     // rows.
-                                                    WriteLineWithClean(errorResult.TestItemResult.Title + ": " + errorResult.Result.Error, "[ERROR] ", "        ", errorTextWriter);
+                                                    WriteLineWithClean(errorResult.TestItemResult.Title + ": " + errorResult.Result.Error, "[ERROR] ", "        ", Console.Error);
                                                     if (!string.IsNullOrEmpty(errorResult.Result.StackTrace))
                                                     {
                                                         Console.ForegroundColor = ConsoleColor.DarkRed;
-                                                        TextWriter stackTraceWriter = Console.Error;
-                                                        WriteLineWithClean(errorResult.Result.StackTrace, "  ", resultWriter: stackTraceWriter);
+                                                        WriteLineWithClean(errorResult.Result.StackTrace, "  ", resultWriter: Console.Error);
                                                     }
                                                     Console.ForegroundColor = DefaultColor;
                                                 }
